@@ -4,7 +4,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Linq;
 using BepInEx.Configuration;
 using BepInEx.Logging;
 using UnityEngine;
@@ -18,12 +17,10 @@ namespace BepInEx
         {
             GUID = guid;
             Name = name;
-            Version = version;
         }
 
         public string GUID { get; }
         public string Name { get; }
-        public string Version { get; }
     }
 
     public abstract class BaseUnityPlugin : MonoBehaviour
@@ -75,7 +72,9 @@ namespace BepInEx.Configuration
         private readonly string path;
         // The values saved in the file when it was opened, by "section/key".
         private readonly Dictionary<string, string> saved = new Dictionary<string, string>();
-        private readonly List<(string Section, string Text)> entries = new List<(string, string)>();
+        // The file as written so far, one section header before each run of entries in that section.
+        private readonly List<string> lines = new List<string>();
+        private string lastSection;
 
         public ConfigFile(string path)
         {
@@ -101,17 +100,17 @@ namespace BepInEx.Configuration
             var value = saved.TryGetValue(section + "/" + key, out var text)
                 ? (T)Convert.ChangeType(text, typeof(T))
                 : defaultValue;
-            // Bools are written as the file shows them, true or false.
-            entries.Add((section, $"# {description}{Environment.NewLine}{key} = {Convert.ToString(value).ToLowerInvariant()}"));
-            Save();
-            return new ConfigEntry<T>(value);
-        }
+            if (section != lastSection)
+            {
+                lines.Add($"[{section}]");
+                lastSection = section;
+            }
 
-        private void Save()
-        {
+            // Bools are written as the file shows them, true or false.
+            lines.AddRange(new[] { "# " + description, $"{key} = {Convert.ToString(value).ToLowerInvariant()}" });
             Directory.CreateDirectory(Path.GetDirectoryName(path));
-            File.WriteAllLines(path, entries.GroupBy(e => e.Section)
-                .SelectMany(g => new[] { $"[{g.Key}]" }.Concat(g.Select(e => e.Text)).Append("")));
+            File.WriteAllLines(path, lines);
+            return new ConfigEntry<T>(value);
         }
     }
 }

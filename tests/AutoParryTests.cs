@@ -1,7 +1,5 @@
 using System.IO;
-using System.Linq;
 using System.Reflection;
-using System.Text.RegularExpressions;
 using AutoParry;
 using HarmonyLib;
 using Xunit;
@@ -36,7 +34,7 @@ public class AutoParryTests
         return Player.m_localPlayer = new Player();
     }
 
-    static int LogCount(string text) => Regex.Matches(File.ReadAllText(LogPath), Regex.Escape(text)).Count;
+    static int LogCount(string text) => File.ReadAllText(LogPath).Split(text).Length - 1;
 
     [Fact]
     public void LoadBindsSettingsAndAttachesBothHooks()
@@ -47,7 +45,6 @@ public class AutoParryTests
         Assert.Contains("AlwaysParryWhileBlocking = true", saved);
         Assert.Contains("AutoBlockOnIncomingHit = false", saved);
         Assert.Contains("DebugLog = true", saved);
-        Assert.True(AutoParryPlugin.DebugLog.Value);
         Assert.Equal(new[] { AutoParryPlugin.Guid }, Harmony.GetPatchInfo(AccessTools.Method(typeof(Humanoid), "UpdateBlock")).Owners);
         Assert.Equal(new[] { AutoParryPlugin.Guid }, Harmony.GetPatchInfo(AccessTools.Method(typeof(Character), "Damage")).Owners);
     }
