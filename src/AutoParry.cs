@@ -156,7 +156,7 @@ namespace AutoParry
 
             // Safe to treat as Humanoid here because it was just shown to be the same object as
             // the local Player.
-            var humanoid = (Humanoid)(object)__instance;
+            var humanoid = (Humanoid)__instance;
 
             // This branch always returns, so auto-block never runs on a player who is already
             // blocking, even when AlwaysParryWhileBlocking is off.
